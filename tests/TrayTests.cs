@@ -24,10 +24,14 @@ namespace OverWarden.Tests
         // so every tray runs on this one thread, as in the program.
         private static readonly BlockingCollection<Action> UiWork = StartUiThread();
 
-        public TrayTests()
+        static TrayTests()
         {
             Environment.SetEnvironmentVariable("ProgramFiles", Stubs);
             Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public TrayTests()
+        {
             Environment.SetEnvironmentVariable("STUB_LOG", _log);
         }
 
