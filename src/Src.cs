@@ -250,7 +250,6 @@ namespace OverWarden
             _stopItem.Visible = svcExists && svcRunning;
             _serviceSep.Visible = svcExists;
 
-            // NotifyIcon.Text is capped at 63 characters.
             string tip = "OverWarden — " + status;
             // NotifyIcon.Text is capped at 63 characters, so the tip is cut to that length. A long
             // version string can clip the end of the status text.
